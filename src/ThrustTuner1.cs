@@ -565,7 +565,7 @@ namespace ThrustTuner
             Center.normal.textColor = Color.white;
             Warn = new GUIStyle(GUI.skin.label) { fontSize = 11, wordWrap = true };
             Warn.normal.textColor = new Color(1f, .3f, .3f);
-            var backdrop = Tex(Dark), fill = Tex(Orange);
+            Texture2D backdrop = Tex(Dark), fill = Tex(Orange);
             Btn = new GUIStyle(GUI.skin.button);
             SetAll(Btn, backdrop);
             Btn.hover.background = fill;
