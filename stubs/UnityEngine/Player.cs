@@ -85,7 +85,7 @@ namespace UnityEngine
             }
             foreach (var w in waiting.ToArray())
                 if (w.at <= clock + 1e-9 && waiting.Remove(w)) Resume(w.owner, w.routine);
-            foreach (var pass in GUI.Passes())
+            foreach (var _ in GUI.Passes())
                 foreach (var b in live.ToArray()) { GUI.seen = 0; Call(b, "OnGUI"); }
         }
 
