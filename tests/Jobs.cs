@@ -54,6 +54,7 @@ public class Jobs
         Player.Frame();
         Assert.Single(ApplicationLauncher.Instance.buttons);
         Assert.Equal((38, 38), (Button.icon.width, Button.icon.height));
+        Assert.Equal(new Color(1f, .55f, 0f), Button.icon.GetPixel(0, 0)); // orange border
         Button.Click();
         Player.Frame();
         Assert.StartsWith("THRUST TUNER [MOD: OFF]", Player.Text);
