@@ -37,7 +37,8 @@ public class Jobs
 
     static ApplicationLauncherButton Button => ApplicationLauncher.Instance.buttons[0];
     static EditorLogic Ed => EditorLogic.fetch;
-    static ModuleEngines Add(AvailablePart info, int stage) => Ed.AddPart(info, stage).FindModuleImplementing<ModuleEngines>();
+    static ModuleEngines EngineOf(Part p) => p.FindModuleImplementing<ModuleEngines>();
+    static ModuleEngines Add(AvailablePart info, int stage) => EngineOf(Ed.AddPart(info, stage));
     static void Run() => Player.Run(0.5);
     static void Click(string text, int n = 0) { Player.Click(text, n); Run(); }
 
@@ -187,7 +188,7 @@ public class Jobs
         Ed.LoadCraft(on, CraftBrowserDialog.LoadType.Normal);
         Run();
         Assert.Contains("[MOD: ON] [RESET (1x 1x)] ALL ISP {1.0} 1.0x [-] [+] THR {2.0}", Player.Text);
-        Assert.All(Ed.ship.Parts, p => Assert.Equal(400, p.FindModuleImplementing<ModuleEngines>().maxThrust));
+        Assert.All(Ed.ship.Parts, p => Assert.Equal(400, EngineOf(p).maxThrust));
         Ed.LoadCraft(off, CraftBrowserDialog.LoadType.Normal);
         Run();
         Assert.StartsWith("THRUST TUNER [MOD: OFF] [RESET (1x 1x)] ALL ISP {1.0} 1.0x [-] [+] THR {1.0}", Player.Text);
@@ -204,12 +205,12 @@ public class Jobs
         Run();
         Assert.StartsWith("THRUST TUNER [MOD: OFF] [RESET (1x 1x)] ALL ISP {1.0} 1.0x [-] [+] THR {2.0}", Player.Text);
         Click("MOD: OFF");
-        Assert.All(Ed.ship.Parts, p => Assert.Equal(400, p.FindModuleImplementing<ModuleEngines>().maxThrust));
+        Assert.All(Ed.ship.Parts, p => Assert.Equal(400, EngineOf(p).maxThrust));
         Ed.Launch();
         HighLogic.LoadScene(GameScenes.EDITOR);
         Ed.LoadCraft("PART engineA 0\n", CraftBrowserDialog.LoadType.Normal);
         Run();
-        Assert.Equal(400, Ed.ship.Parts[0].FindModuleImplementing<ModuleEngines>().maxThrust);
+        Assert.Equal(400, EngineOf(Ed.ship.Parts[0]).maxThrust);
     }
 
     [Fact]
@@ -220,7 +221,7 @@ public class Jobs
         Player.Slide(1, 2f);
         Run();
         Ed.Launch();
-        var e = FlightDriver.ship.Parts[0].FindModuleImplementing<ModuleEngines>();
+        var e = EngineOf(FlightDriver.ship.Parts[0]);
         Assert.Equal(400, e.maxThrust);
         e.maxThrust = 1;
         Player.Run(1.1);
