@@ -591,14 +591,14 @@ namespace ThrustTuner
         {
             const int s = 38;
             var t = new Texture2D(s, s, TextureFormat.RGBA32, false);
-            Color dark = new Color(.05f, .05f, .05f), onc = new Color(1f, .55f, 0f);
+            Color dark = new Color(.05f, .05f, .05f);
             for (int y = 0; y < s; y++)
                 for (int x = 0; x < s; x++)
                 {
                     bool border = x < 2 || y < 2 || x >= s - 2 || y >= s - 2;
                     bool nozzle = y >= 20 && y <= 33 && Mathf.Abs(x - 19) <= 33 - y;
                     bool plume = y >= 5 && y < 20 && Mathf.Abs(x - 19) <= 3;
-                    t.SetPixel(x, y, (border || nozzle || plume) ? onc : dark);
+                    t.SetPixel(x, y, (border || nozzle || plume) ? Orange : dark);
                 }
             t.Apply();
             return t;
