@@ -41,9 +41,9 @@ namespace ThrustTuner
         // but only changes when something changes.
         private static string cache = ""; private static int cacheVer = -1;
 
-        private static string F(float v) { return v.ToString("0.0##", CultureInfo.InvariantCulture); }
-        private static float P(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
-        private static float Q(float v) { return Mathf.Clamp(Mathf.Round(v * 5f) / 5f, 0f, 40f); }
+        private static string Format(float v) { return v.ToString("0.0##", CultureInfo.InvariantCulture); }
+        private static float ParseFloat(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
+        private static float Quantize(float v) { return Mathf.Clamp(Mathf.Round(v * 5f) / 5f, 0f, 40f); }
 
         // Every engine carries the whole state in a persistent string so it
         // can be restored from any of them.
@@ -51,14 +51,14 @@ namespace ThrustTuner
         {
             if (cacheVer == Version) return cache;
             var sb = new StringBuilder("TT1|");
-            sb.Append(On ? "1" : "0").Append('|').Append(F(GlobalIsp)).Append('|').Append(F(GlobalThrust)).Append('|');
+            sb.Append(On ? "1" : "0").Append('|').Append(Format(GlobalIsp)).Append('|').Append(Format(GlobalThrust)).Append('|');
             bool first = true;
             foreach (var kv in Stages)
             {
                 if (!first) sb.Append(',');
                 first = false;
                 sb.Append(kv.Key.ToString(CultureInfo.InvariantCulture)).Append(':')
-                  .Append(F(kv.Value[0])).Append(':').Append(F(kv.Value[1]));
+                  .Append(Format(kv.Value[0])).Append(':').Append(Format(kv.Value[1]));
             }
             cache = sb.ToString();
             cacheVer = Version;
@@ -73,14 +73,14 @@ namespace ThrustTuner
             try
             {
                 bool on = p[1] == "1";
-                float gi = Q(P(p[2])), gt = Q(P(p[3]));
+                float gi = Quantize(ParseFloat(p[2])), gt = Quantize(ParseFloat(p[3]));
                 var tmp = new SortedDictionary<int, float[]>();
                 if (p[4].Length > 0)
                     foreach (string e in p[4].Split(','))
                     {
                         string[] kv = e.Split(':');
                         if (kv.Length != 3) continue;
-                        tmp[int.Parse(kv[0], CultureInfo.InvariantCulture)] = new[] { Q(P(kv[1])), Q(P(kv[2])) };
+                        tmp[int.Parse(kv[0], CultureInfo.InvariantCulture)] = new[] { Quantize(ParseFloat(kv[1])), Quantize(ParseFloat(kv[2])) };
                     }
                 On = on; GlobalIsp = gi; GlobalThrust = gt;
                 Stages.Clear();
