@@ -184,7 +184,7 @@ namespace ThrustTuner
             bool neutral = isp < .001f || thr < .001f;
             // A neutralised engine keeps its isp curve unscaled and gets a
             // tiny thrust and fuel flow instead of zero.
-            float na = neutral ? 1f : isp;
+            float curveScale = neutral ? 1f : isp;
             foreach (var b in bases)
             {
                 var me = b.Engine;
@@ -203,7 +203,7 @@ namespace ThrustTuner
                 {
                     Keyframe k = b.Keys[i];
                     // Value and both tangents scale together.
-                    k.value *= na; k.inTangent *= na; k.outTangent *= na;
+                    k.value *= curveScale; k.inTangent *= curveScale; k.outTangent *= curveScale;
                     keys[i] = k;
                 }
                 me.atmosphereCurve.Curve.keys = keys;
@@ -455,10 +455,10 @@ namespace ThrustTuner
             GUILayout.BeginVertical(GUILayout.Width(104));
             GUILayout.Label("ALL", EditorStyles.Head);
             GUILayout.BeginHorizontal();
-            float ai = Col("ISP", TtState.GlobalIsp, 80, 50);
-            if (ai != TtState.GlobalIsp) { TtState.GlobalIsp = ai; TtState.Version++; }
-            float at = Col("THR", TtState.GlobalThrust, 80, 50);
-            if (at != TtState.GlobalThrust) { TtState.GlobalThrust = at; TtState.Version++; }
+            float allIsp = Col("ISP", TtState.GlobalIsp, 80, 50);
+            if (allIsp != TtState.GlobalIsp) { TtState.GlobalIsp = allIsp; TtState.Version++; }
+            float allThrust = Col("THR", TtState.GlobalThrust, 80, 50);
+            if (allThrust != TtState.GlobalThrust) { TtState.GlobalThrust = allThrust; TtState.Version++; }
             GUILayout.EndHorizontal();
             GUILayout.EndVertical();
 
@@ -469,10 +469,10 @@ namespace ThrustTuner
                 GUILayout.BeginVertical(GUILayout.Width(104));
                 GUILayout.Label(st < 0 ? "NO STAGE" : "STAGE " + st, EditorStyles.Head);
                 GUILayout.BeginHorizontal();
-                float si2 = Col("ISP", e[0], 80, 50);
-                if (si2 != e[0]) { e[0] = si2; TtState.Version++; }
-                float st2 = Col("THR", e[1], 80, 50);
-                if (st2 != e[1]) { e[1] = st2; TtState.Version++; }
+                float stageIsp = Col("ISP", e[0], 80, 50);
+                if (stageIsp != e[0]) { e[0] = stageIsp; TtState.Version++; }
+                float stageThrust = Col("THR", e[1], 80, 50);
+                if (stageThrust != e[1]) { e[1] = stageThrust; TtState.Version++; }
                 GUILayout.EndHorizontal();
                 GUILayout.EndVertical();
             }
